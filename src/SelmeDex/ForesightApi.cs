@@ -60,7 +60,14 @@ namespace SelmeDex
         /// Field initializers run before the factory bodies, so client and authenticationCenter
         /// already exist when the factories configure them.
         /// </summary>
-        RestClient client = new RestClient();        
+        public RestClient client = new RestClient();        
         public AuthenticationCenter authenticationCenter = new AuthenticationCenter();
+
+        public ForesightApi() {
+            client.AddHandler("application/json", () => NewtonsoftJsonSerializer.Default);
+        }
+
+        public ISessionsWithAuthCenter<TSessionModel, TShotModel> sessionsApi => new SessionsWithAuthCenter<TSessionModel, TShotModel>(new SessionsApi<TSessionModel, TShotModel>(client), errorHandler);
+        public PlayersApi<TSessionModel, TShotModel> playersApi => new PlayersApi<TSessionModel, TShotModel>(client);
     }
 }

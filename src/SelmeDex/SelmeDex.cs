@@ -249,7 +249,7 @@ namespace SelmeDex
                 if (ll.Count > 0)
                 {
                     
-                    SetActivePlayer(ll[0]).ConfigureAwait(false);
+                    SetActivePlayer(ll[0]).Wait();
                 }
                 else
                 {

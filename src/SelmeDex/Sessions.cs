@@ -74,7 +74,7 @@ namespace SelmeDex
             var query = _database.Table<TSessionModel>().Where(s => s.SessionGUID == sessionGuid);
             // Throws when the GUID has no local row.
             TSessionModel session = await query.FirstAsync();
-            var delete = _database.DeleteAsync(session.Id, true);
+            var delete = _database.DeleteAsync(session, true);
             await delete;
         }
 

@@ -1,0 +1,10 @@
+namespace SelmeDex.Apis.Foresight
+{
+    public enum ForesightApiType
+    {
+        Test,
+        Dev,
+        Staging,
+        Production
+    }
+}
