@@ -744,10 +744,6 @@ namespace SelmeDex
             else
             {
                 player.Sessions.Add(session);
-                player.Sessions.ToList().Sort(delegate (TSessionModel x, TSessionModel y)
-                {
-                    return DateTime.Compare(DateTime.Parse(y.Created), DateTime.Parse(x.Created));
-                });
                 await LocalSessions.CreateOrUpdateSession(session);
                 player.Sessions.Last().Id = session.Id;
             }
