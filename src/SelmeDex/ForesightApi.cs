@@ -67,6 +67,9 @@ namespace SelmeDex
             client.AddHandler("application/json", () => NewtonsoftJsonSerializer.Default);
         }
 
+        /// <summary>
+        /// Both hand on this client; sessionsApi reports failed calls to errorHandler.
+        /// </summary>
         public ISessionsWithAuthCenter<TSessionModel, TShotModel> sessionsApi => new SessionsWithAuthCenter<TSessionModel, TShotModel>(new SessionsApi<TSessionModel, TShotModel>(client), errorHandler);
         public PlayersApi<TSessionModel, TShotModel> playersApi => new PlayersApi<TSessionModel, TShotModel>(client);
     }

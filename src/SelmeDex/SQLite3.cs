@@ -14,12 +14,19 @@ namespace SelmeDex
         }
 
         /// <summary>
-        /// This is the process's first SQLite call, before any connection sets up SQLitePCLRaw,
-        /// so the provider is set here. Returns SQLite's result code.
+        /// Config is the process's first SQLite call, before any connection sets up SQLitePCLRaw,
+        /// so the provider is set here, once.
+        /// </summary>
+        static SQLite3()
+        {
+            raw.SetProvider(new SQLite3Provider_e_sqlite3());
+        }
+
+        /// <summary>
+        /// Returns SQLite's result code; once a connection is open SQLite refuses a change.
         /// </summary>
         internal static int Config(ConfigOption option)
         {
-            raw.SetProvider(new SQLite3Provider_e_sqlite3());
             return raw.sqlite3_config((int)option);
         }
     }
