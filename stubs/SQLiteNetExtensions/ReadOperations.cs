@@ -111,7 +111,7 @@ namespace SQLiteNetExtensions.Extensions
             {
                 inverse?.SetValue(child, element);
             }
-            property.SetValue(element, Relationships.Collection(property.PropertyType, childType, children));
+            property.SetValue(element, Relationships.Collection(property.PropertyType, children));
             return children;
         }
     }

@@ -33,7 +33,7 @@ namespace SQLiteNetExtensions.Extensions
 
         internal static Type ElementType(Type collectionType)
         {
-            return collectionType.IsArray ? collectionType.GetElementType() : collectionType.GetGenericArguments()[0];
+            return collectionType.GetGenericArguments()[0];
         }
 
         internal static object Key(SQLiteConnection conn, object element)
@@ -60,19 +60,9 @@ namespace SQLiteNetExtensions.Extensions
             return value is IEnumerable items ? items.Cast<object>() : new[] { value };
         }
 
-        internal static object Collection(Type collectionType, Type elementType, List<object> items)
+        internal static object Collection(Type collectionType, List<object> items)
         {
-            if (collectionType.IsArray)
-            {
-                var array = Array.CreateInstance(elementType, items.Count);
-                for (int i = 0; i < items.Count; i++)
-                {
-                    array.SetValue(items[i], i);
-                }
-                return array;
-            }
-            var listType = collectionType.IsInterface ? typeof(List<>).MakeGenericType(elementType) : collectionType;
-            var list = (IList)Activator.CreateInstance(listType);
+            var list = (IList)Activator.CreateInstance(collectionType);
             foreach (var item in items)
             {
                 list.Add(item);
