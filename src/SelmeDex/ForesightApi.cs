@@ -12,7 +12,7 @@ namespace SelmeDex
     /// </summary>
     public class ForesightApi<TSessionModel, TShotModel> where TSessionModel : Session<TSessionModel, TShotModel>, new()
                                                          where TShotModel : Shot<TSessionModel, TShotModel>, new() {
-        private const string TEST_BASE_URL = "https://test.sessions-api.example//";
+        private const string TEST_BASE_URL = "https://test.sessions-api.example/";
         private const string DEV_BASE_URL = "https://dev.sessions-api.example/";
         private const string STAGING_BASE_URL = "https://staging.sessions-api.example/";
         private const string PRODUCTION_BASE_URL = "https://api.sessions-api.example/";

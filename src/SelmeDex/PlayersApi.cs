@@ -138,7 +138,7 @@ namespace SelmeDex
             }
             else
             {
-                throw new Exception(response.ErrorMessage.ToString());
+                throw new Exception(response.ErrorMessage ?? response.Content);
             }
         }
 

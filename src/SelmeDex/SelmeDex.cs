@@ -38,20 +38,23 @@ namespace SelmeDex
         public ISessionsWithAuthCenter<TSessionModel, TShotModel> sessionsApi;
 
         /// <summary>
-        /// Each read hands out the current connection and clears the field, so the next read opens
-        /// a new connection with the settings stored by Initialize.
+        /// Each read hands out the current connection and clears the field under _lock, so the next
+        /// read opens a new connection with the settings stored by Initialize.
         /// </summary>
         public SQLiteAsyncConn Database
         {
             get
             {
-                if (_database == null)
+                lock (_lock)
                 {
-                    InitializeDatabase(_generateUnencryptedDatabase, _path);
+                    if (_database == null)
+                    {
+                        InitializeDatabase(_generateUnencryptedDatabase, _path);
+                    }
+                    var _myDatabase = _database;
+                    _database = null;
+                    return _myDatabase;
                 }
-                var _myDatabase = _database;
-                _database = null;
-                return _myDatabase;
             }
         }
 
@@ -783,7 +786,8 @@ namespace SelmeDex
 
         /// <summary>
         /// ActiveSession is read before any await, so it is compared as it was when the call began.
-        /// The local save happens whether or not the cloud update succeeds.
+        /// The local save happens whether or not the cloud update succeeds; a failed one marks the
+        /// session NeedToUpload.
         /// </summary>
         public async Task<TSessionModel> UpdateSessionWithCloud(TSessionModel session)
         {
@@ -805,6 +809,8 @@ namespace SelmeDex
 
             }
 
+            if (useSyncPool)
+                session.NeedToUpload = true;
             await LocalSessions.CreateOrUpdateSession(session).ConfigureAwait(false);
             int index = player.Sessions.ToList().FindIndex(s => s.Id == session.Id);
             if (!(index < 0))

@@ -76,7 +76,7 @@ namespace SelmeDex
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "FS-Authorization-Token " + authToken);
             request.JsonSerializer = NewtonsoftJsonSerializer.Default;
-            request.AddQueryParameter("sessionGuid", startDate.ToString());
+            request.AddQueryParameter("startDate", startDate.ToString());
 
             IRestResponse<SessionsGetUsersResponse> response = await client.ExecuteTaskAsync<SessionsGetUsersResponse>(request).ConfigureAwait(false);
 
@@ -87,7 +87,7 @@ namespace SelmeDex
             else
             {
                 onError(response);
-                throw new Exception(response.ErrorMessage.ToString());
+                throw new Exception(response.ErrorMessage ?? response.Content);
             }
         }
 
@@ -124,7 +124,7 @@ namespace SelmeDex
             else
             {
                 onError(response);
-                throw new Exception(response.ErrorMessage.ToString());
+                throw new Exception(response.ErrorMessage ?? response.Content);
             }
         }
 
@@ -203,7 +203,7 @@ namespace SelmeDex
             else
             {
                 onError(response);
-                throw new Exception(response.ErrorMessage.ToString());
+                throw new Exception(response.ErrorMessage ?? response.Content);
             }
         }
     }

@@ -99,7 +99,7 @@ namespace SelmeDex.SessionsServer
             var token = (request.Headers["Authorization"] ?? "").Replace("FS-Authorization-Token ", "");
             if (!usernamesByToken.TryGetValue(token, out var username))
             {
-                Reply(context, 401, "The token is not known; sign in again.");
+                Reply(context, 401, new { Message = "The token is not known; sign in again." });
                 return;
             }
             var guid = request.QueryString["sessionGuid"] ?? (string)body["sessionGuid"] ?? (string)body["SessionGuid"];
@@ -117,7 +117,8 @@ namespace SelmeDex.SessionsServer
             }
             else if (route == "GET api/session/user")
             {
-                var sessions = sessionsByGuid.Values.Where(s => ownersByGuid[s.Guid] == username)
+                var startDate = request.QueryString["startDate"];
+                var sessions = sessionsByGuid.Values.Where(s => ownersByGuid[s.Guid] == username && (startDate == null || s.Created >= DateTime.Parse(startDate)))
                     .Select(s => new SessionResultItem { Guid = s.Guid, Name = s.Name, Comment = s.Comment, Created = s.Created, ShotsPlayedCount = s.Shots.Count })
                     .ToList();
                 Reply(context, 200, new SessionsGetUsersResponse { Count = sessions.Count, Sessions = sessions });

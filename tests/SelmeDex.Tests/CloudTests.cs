@@ -39,6 +39,9 @@ namespace SelmeDex.Tests
 
             Assert.Equal("ann", player.FSXLiveUsername);
             Assert.Equal("ann", (await api.playersApi.GetInfo(player)).Username);
+            player.AuthToken = "not-issued";
+            var unknown = await Assert.ThrowsAsync<Exception>(() => api.playersApi.GetInfo(player));
+            Assert.Contains("sign in again", unknown.Message);
             var refused = await Assert.ThrowsAsync<Exception>(() => api.playersApi.Login("ann", "", "app", "mobile", "1.0"));
             Assert.Contains("Login and Password are required.", refused.Message);
         }
@@ -111,6 +114,7 @@ namespace SelmeDex.Tests
 
             Assert.Equal(new[] { "Session 1", "Session 2" }, await ServerNames());
             Assert.Equal(2, (await dex.FetchSessionsOfActivePlayer(player)).Count);
+            Assert.Empty(await api.sessionsApi.GetSessions(player.ID, player.AuthToken, DateTime.Now.AddDays(1)));
         }
 
         [Fact]
